@@ -66,7 +66,7 @@ namespace Shared
             StringBuilder sb = new StringBuilder();
             foreach (var file in Files)
             {
-                sb.AppendLine(file.ToString());
+                sb.Append(file.ToString()).Append("\r\n");
             }
 
             return sb.ToString();
