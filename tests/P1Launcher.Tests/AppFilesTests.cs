@@ -15,13 +15,12 @@ namespace P1Launcher.Tests
             if (Directory.Exists(root)) Directory.Delete(root, true);
         }
 
-        string Write(string relative, string text)
+        void Write(string relative, string text)
         {
             var path = Path.Combine(root, relative);
             Directory.CreateDirectory(Path.GetDirectoryName(path));
             File.WriteAllText(path, text);
             File.SetLastWriteTime(path, new DateTime(2026, 1, 2, 3, 4, 6));
-            return path;
         }
 
         [Fact]
