@@ -239,7 +239,7 @@ namespace Shared
             relBase = relBase.Substring(relBasePathRoot.Length);
 
             string[] pathParts = path.Split(Path.DirectorySeparatorChar);
-            string[] relBaseParts = relBase.Split(Path.DirectorySeparatorChar);
+            string[] relBaseParts = relBase.Split(new char[] { Path.DirectorySeparatorChar }, StringSplitOptions.RemoveEmptyEntries);
 
             int i = 0;
             while (i < pathParts.Length

@@ -31,6 +31,7 @@ namespace P1Launcher.Tests
             var dir = Path.Combine(root, "dir");
 
             Assert.Equal(new[] { "top.txt" }, AppFiles.FromPath(dir, false).Files.Select(x => x.File));
+            Assert.Equal(new[] { "top.txt" }, AppFiles.FromPath(dir + Path.DirectorySeparatorChar, false).Files.Select(x => x.File));
 
             var list = AppFiles.FromPath(dir);
             list.GetFile("top.txt").CompressedLength = 123;
