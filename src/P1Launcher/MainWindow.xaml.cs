@@ -30,7 +30,7 @@ namespace P1Launcher
             InitializeComponent();
             progress = new ProgressUpdateData();
             DataContext = progress;
-            wb.NavigateToString("<html><body style=\"background - color: #16161b; overflow: hidden;\" ></body></html>");
+            wb.NavigateToString("<html><body style=\"background-color: #16161b; overflow: hidden;\" ></body></html>");
         }
 
         private void Top_Rectangle_MouseDown(object sender, MouseButtonEventArgs e)
@@ -189,6 +189,7 @@ namespace P1Launcher
             downloadStarted = DateTime.Now;
             
             progress.TotalFiles = update.Length;
+            progress.CurrentFileNum = 0;
             var selflocation = System.Reflection.Assembly.GetEntryAssembly().Location;
                 
             bool restart = false;
@@ -212,6 +213,7 @@ namespace P1Launcher
                 MessageBox.Show("Launcher requires a restart.", "Info", MessageBoxButton.OK, MessageBoxImage.Asterisk);
                 new System.Diagnostics.Process { StartInfo = { FileName = selflocation } }.Start();
                 Close();
+                return false;
             }
 
             return true;
