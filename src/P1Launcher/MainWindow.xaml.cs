@@ -195,17 +195,17 @@ namespace P1Launcher
             bool restart = false;
             foreach (var x in update)
             {
-                var h = dlurl + x.Replace("\\", "/");
-                var y = System.IO.Path.Combine(fileroot, x);
+                var downloadUrl = dlurl + x.Replace("\\", "/");
+                var filepath = System.IO.Path.Combine(fileroot, x);
 
-                if (selflocation == y)
+                if (selflocation == filepath)
                 {
                     restart = true;
                 }
 
                 progress.CurrentFileNum++;
 
-                await DownloadFileAsync(h, y, token);
+                await DownloadFileAsync(downloadUrl, filepath, token);
             }
 
             if (restart)
